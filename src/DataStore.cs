@@ -220,7 +220,7 @@ CREATE TABLE IF NOT EXISTS change_log(
  private static bool ApplySnapshotChanges(SqliteConnection connection,SqliteTransaction tx,StoreData current,StoreData merged,string actor)
  {var changed=false;var byId=current.Applications.ToDictionary(a=>a.Id);var mergedById=merged.Applications.ToDictionary(a=>a.Id);
   foreach(var deleted in current.Applications.Where(a=>!mergedById.ContainsKey(a.Id)))
-  {using var command=connection.CreateCommand();command.Transaction=tx;command.CommandText="DELETE FROM applications WHERE id=$id";command.Parameters.AddWithValue("$id",deleted.Id.ToString());command.ExecuteNonQuery();AddChangeLog(connection,tx,deleted.Id,actor,"deleted","{}");changed=true;}
+  {AddChangeLog(connection,tx,deleted.Id,actor,"deleted","{}");using var command=connection.CreateCommand();command.Transaction=tx;command.CommandText="DELETE FROM applications WHERE id=$id";command.Parameters.AddWithValue("$id",deleted.Id.ToString());command.ExecuteNonQuery();changed=true;}
   foreach(var application in merged.Applications)
   {if(!byId.TryGetValue(application.Id,out var currentApplication)){application.RowVersion=1;InsertApplication(connection,tx,application);AddChangeLog(connection,tx,application.Id,actor,"created","{}");changed=true;continue;}
    // Equality ignores the row version, and the row version is bumped only on a real change.
