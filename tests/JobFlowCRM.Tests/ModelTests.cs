@@ -40,10 +40,14 @@ public sealed class ModelTests
         Assert.Equal(new[] { "Status: Saved > Applied", "Status: Applied > Saved", "OutreachStage: Not started > Connected", "OutreachStage: Connected > Not started" }, changes);
 
         application.UpdatedAt = new DateTime(2000, 1, 1);
+        var announced = new List<string?>();
+        application.PropertyChanged += (_, e) => announced.Add(e.PropertyName);
         application.AddActivity("Note", "first");
         application.AddActivity("Note", "second");
         Assert.Equal(new[] { "second", "first" }, application.Activity.Select(entry => entry.Description));
-        Assert.True(application.LastActivityAt >= application.Activity.Max(entry => entry.OccurredAt));
+        Assert.True(application.UpdatedAt >= application.Activity[0].OccurredAt);
+        Assert.Equal(application.UpdatedAt, application.LastActivityAt);
+        Assert.Contains(nameof(JobApplication.LastActivityAt), announced);
 
         application.NextActionDate = DateTime.Today.AddHours(23);
         Assert.True(application.IsFollowUpDue);
