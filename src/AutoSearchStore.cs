@@ -65,7 +65,8 @@ public sealed class AutoSearchStore
                 _ => throw new ArgumentException("Choose a PDF, DOCX, TXT, or Markdown resume.")
             };
         }
-        catch (Exception ex) when (ex is not ArgumentException and not FileNotFoundException and not UnauthorizedAccessException)
+        // Errors that the readers in this class throw keep their own message; library failures get the general one.
+        catch (Exception ex) when (ex is not ArgumentException and not FileNotFoundException and not UnauthorizedAccessException && ex.TargetSite?.DeclaringType != typeof(AutoSearchStore))
         {
             throw new InvalidDataException("Unable to read this resume. Upload an unencrypted PDF, DOCX, or text file.", ex);
         }
