@@ -237,9 +237,9 @@ CREATE TABLE IF NOT EXISTS change_log(
  internal static void InsertApplication(SqliteConnection connection,SqliteTransaction? transaction,JobApplication application){application.RowVersion=Math.Max(1,application.RowVersion);using var c=CreateApplicationCommand(connection,transaction,application,true);c.ExecuteNonQuery();ReplaceChildren(connection,transaction,application);}
  internal static void UpdateAgentMetadata(SqliteConnection connection,SqliteTransaction? transaction,Guid id,JobIngestRequest request,string canonicalUrl,DateTime lastSeenAt,string actor,string runId)
  {var existing=ReadApplication(connection,transaction,id)??throw new InvalidOperationException("Matched job no longer exists.");
-  // Despite the variable name, this is the value written to last_seen_at. It never moves
-  // backwards: an older sighting keeps the previous timestamp.
-  var firstSeenAt=existing.LastSeenAt is {} previous&&lastSeenAt<=previous?previous:lastSeenAt;
+  // The value written to last_seen_at never moves backwards: an older sighting keeps the previous
+  // timestamp.
+  var latestSeenAt=existing.LastSeenAt is {} previous&&lastSeenAt<=previous?previous:lastSeenAt;
   var requestTags=string.IsNullOrWhiteSpace(request.Category)?request.Tags:string.IsNullOrWhiteSpace(request.Tags)?request.Category:$"{request.Tags}, {request.Category}";
   // Tags are unioned case-insensitively, and the first spelling seen is kept. For example,
   // "Remote, .NET" merged with "remote, C#" gives "Remote, .NET, C#".
@@ -265,7 +265,7 @@ UPDATE applications SET last_seen_at=$lastSeenAt,
   tags=$tags,
   row_version=row_version+1 WHERE id=$id
 """;
-  c.Parameters.AddWithValue("$lastSeenAt",DbDate(firstSeenAt));c.Parameters.AddWithValue("$actor",actor);c.Parameters.AddWithValue("$runId",runId);c.Parameters.AddWithValue("$searchQuery",request.SearchQuery);c.Parameters.AddWithValue("$postingState",request.PostingState);c.Parameters.AddWithValue("$postingUrl",request.EffectiveUrl);c.Parameters.AddWithValue("$canonicalUrl",canonicalUrl);c.Parameters.AddWithValue("$location",request.Location);c.Parameters.AddWithValue("$workMode",request.WorkMode);c.Parameters.AddWithValue("$source",request.Source);c.Parameters.AddWithValue("$sourceExternalId",request.SourceExternalId);c.Parameters.AddWithValue("$salary",request.Salary);c.Parameters.AddWithValue("$description",request.Description);c.Parameters.AddWithValue("$tags",mergedTags);c.Parameters.AddWithValue("$id",id.ToString());c.ExecuteNonQuery();}
+  c.Parameters.AddWithValue("$lastSeenAt",DbDate(latestSeenAt));c.Parameters.AddWithValue("$actor",actor);c.Parameters.AddWithValue("$runId",runId);c.Parameters.AddWithValue("$searchQuery",request.SearchQuery);c.Parameters.AddWithValue("$postingState",request.PostingState);c.Parameters.AddWithValue("$postingUrl",request.EffectiveUrl);c.Parameters.AddWithValue("$canonicalUrl",canonicalUrl);c.Parameters.AddWithValue("$location",request.Location);c.Parameters.AddWithValue("$workMode",request.WorkMode);c.Parameters.AddWithValue("$source",request.Source);c.Parameters.AddWithValue("$sourceExternalId",request.SourceExternalId);c.Parameters.AddWithValue("$salary",request.Salary);c.Parameters.AddWithValue("$description",request.Description);c.Parameters.AddWithValue("$tags",mergedTags);c.Parameters.AddWithValue("$id",id.ToString());c.ExecuteNonQuery();}
  internal static long ReadRevision(SqliteConnection connection,SqliteTransaction? transaction){using var c=connection.CreateCommand();c.Transaction=transaction;c.CommandText="SELECT value FROM metadata WHERE key='global_revision'";return long.TryParse(c.ExecuteScalar()?.ToString(),out var value)?value:0;}
  /// <summary>
  /// Read-then-write of the counter relies on the surrounding transaction; it is not atomic when
