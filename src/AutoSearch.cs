@@ -19,7 +19,7 @@ public sealed class AutoSearchProfile
             problems.Add("This search profile version is not supported.");
         if (string.IsNullOrWhiteSpace(ResumeFileName) || string.IsNullOrWhiteSpace(ResumeText))
             problems.Add("Upload a resume with selectable text.");
-        if (ResumeText.Length > 100_000)
+        if (ResumeText.Length > AutoSearchStore.MaximumResumeCharacters)
             problems.Add("Resume text exceeds 100,000 characters.");
         if (string.IsNullOrWhiteSpace(ModelId))
             problems.Add("Select a connected agent model.");
