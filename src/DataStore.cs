@@ -1,5 +1,4 @@
 using System.Collections.ObjectModel;
-using System.Data.Common;
 using System.Globalization;
 using System.IO;
 using System.Reflection;
@@ -12,8 +11,8 @@ public sealed class DataStore
 {
  public const int SchemaVersion=1;
  private readonly object _gate=new();
- private readonly System.Text.Json.JsonSerializerOptions _jsonOptions=new(){WriteIndented=true,PropertyNameCaseInsensitive=true};
- private static readonly System.Text.Json.JsonSerializerOptions CloneJsonOptions=new(){PropertyNameCaseInsensitive=true,ReferenceHandler=System.Text.Json.Serialization.ReferenceHandler.IgnoreCycles}; private StoreData? _baseline; private bool _initialized; private string? _initializationMessage; private readonly bool _scanDefaultLegacy;
+ private readonly JsonSerializerOptions _jsonOptions=new(){WriteIndented=true,PropertyNameCaseInsensitive=true};
+ private static readonly JsonSerializerOptions CloneJsonOptions=new(){PropertyNameCaseInsensitive=true,ReferenceHandler=ReferenceHandler.IgnoreCycles}; private StoreData? _baseline; private bool _initialized; private string? _initializationMessage; private readonly bool _scanDefaultLegacy;
  public string DataFolder { get; }
  public string DatabasePath=>Path.Combine(DataFolder,"jobflow.db");
  public string DataPath=>DatabasePath;
