@@ -95,9 +95,9 @@ public sealed class AutoSearchStore
     }
     public void ClearResume() => WithFileLock("profile", () =>
     {
-        var profileForClear = Read<AutoSearchProfile>(ProfilePath) ?? new();
-        profileForClear.ResumeFileName = ""; profileForClear.ResumeText = ""; profileForClear.Enabled = false; profileForClear.Revision++;
-        WriteAtomic(ProfilePath, profileForClear);
+        var profile = Read<AutoSearchProfile>(ProfilePath) ?? new();
+        profile.ResumeFileName = ""; profile.ResumeText = ""; profile.Enabled = false; profile.Revision++;
+        WriteAtomic(ProfilePath, profile);
         var folder = Path.Combine(DataFolder, "resume");
         // Deletes every file starting with "resume", covering every extension imported earlier,
         // after the profile no longer refers to them.
